@@ -115,26 +115,30 @@ namespace Arcade3000
             "U1111111111110E", "V11111111110A04", "W1111111515150A", "X11110A040A1111",
             "Y11110A04040404", "Z1F01020408101F",
         };
-        static Dictionary<char, string> glyphs;
+        static readonly Dictionary<char, int[]> Glyphs = ReadFont();
+
+        static Dictionary<char, int[]> ReadFont()
+        {
+            var glyphs = new Dictionary<char, int[]>();
+            foreach (var g in Font)
+            {
+                var rows = new int[7];
+                for (int row = 0; row < 7; row++) rows[row] = Convert.ToInt32(g.Substring(1 + row * 2, 2), 16);
+                glyphs[g[0]] = rows;
+            }
+            return glyphs;
+        }
 
         public static int TextWidth(string text, int scale) => text.Length == 0 ? 0 : (text.Length * 6 - 1) * scale;
 
         public void Text(int x, int y, string s, Color32 c, int scale = 1)
         {
-            if (glyphs == null)
-            {
-                glyphs = new Dictionary<char, string>();
-                foreach (var g in Font) glyphs[g[0]] = g.Substring(1);
-            }
             for (int i = 0; i < s.Length; i++)
             {
-                if (!glyphs.TryGetValue(s[i], out string rows)) continue;
+                if (!Glyphs.TryGetValue(s[i], out int[] rows)) continue;
                 for (int row = 0; row < 7; row++)
-                {
-                    int bits = Convert.ToInt32(rows.Substring(row * 2, 2), 16);
                     for (int col = 0; col < 5; col++)
-                        if ((bits & (0x10 >> col)) != 0) Fill(x + (i * 6 + col) * scale, y + row * scale, scale, scale, c);
-                }
+                        if ((rows[row] & (0x10 >> col)) != 0) Fill(x + (i * 6 + col) * scale, y + row * scale, scale, scale, c);
             }
         }
 
