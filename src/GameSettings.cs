@@ -12,13 +12,14 @@ namespace Arcade3000
     {
         sealed class Setting
         {
-            public readonly string Games, Key;
+            public readonly string[] Games;
+            public readonly string Key;
             public readonly int Default;
             public readonly int[] Choices;
 
             public Setting(string games, string key, int def, params int[] choices)
             {
-                Games = games; Key = key; Default = def; Choices = choices;
+                Games = games.Split(' '); Key = key; Default = def; Choices = choices;
             }
         }
 
@@ -43,7 +44,7 @@ namespace Arcade3000
             new Setting("apex", "sens", 5, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10),
         };
 
-        static bool Has(Setting s, string game) => Array.IndexOf(s.Games.Split(' '), game) >= 0;
+        static bool Has(Setting s, string game) => Array.IndexOf(s.Games, game) >= 0;
 
         static Setting Find(string game, string key)
         {
