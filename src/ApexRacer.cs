@@ -225,10 +225,10 @@ namespace Arcade3000
             for (int pos = 1; pos <= 8; pos++)
             {
                 // Slots are 500 units apart, with pos 1 at −60 and pos 8 at −3560. Odd positions
-                // are on the left (−0.45).
+                // are on the left (−0.45). The camera stands PLAYERZ behind the player's slot.
                 float back = -(60f + (pos - 1) * 500f);
                 float side = (pos % 2 == 0) ? 0.45f : -0.45f;
-                if (pos == gridPos) { progress = back; playerX = side; continue; }
+                if (pos == gridPos) { progress = back - PLAYERZ; playerX = side; continue; }
                 // Computer cars fill the free slots front to back, so the fastest (11300, about
                 // 184 km/h before scaling) starts highest. Each later car is 180 units/s slower.
                 float speed = (11300f - slot * 180f);
@@ -236,7 +236,7 @@ namespace Arcade3000
                     col = CarCols[slot % CarCols.Length] });
                 slot++;
             }
-            foreach (Car c in cars) c.ahead = c.prog > progress;
+            foreach (Car c in cars) c.ahead = c.prog > progress + PLAYERZ;
             speed = 0; gear = 0; lap = 0; lapTime = 0; crashT = 0;
             lapStartProg = 0;
             timeLeft = RaceStartTime;
@@ -307,6 +307,9 @@ namespace Arcade3000
                     }
                     break;
             }
+            // The mouse gear click is cleared every tick, even with mouse steering off or the car
+            // not driven, so a stale click never shifts later.
+            p.MouseGearPressed = false;
         }
 
         private void LapDone()
@@ -381,10 +384,7 @@ namespace Arcade3000
             }
 
             // The gear button shifts. With mouse steering the mouse gear button does the same.
-            bool shift = p.Pressed(Btn.Gear);
-            // The mouse gear click is cleared every tick, even with mouse steering off, so a stale
-            // click never shifts later.
-            if (p.MouseGearPressed) { p.MouseGearPressed = false; if (mouseSteering) shift = true; }
+            bool shift = p.Pressed(Btn.Gear) || (mouseSteering && p.MouseGearPressed);
             if (shift) { gear ^= 1; Sfx.Play("shift", 1f); }
 
             // Steering

@@ -290,10 +290,11 @@ namespace Arcade3000
                         // aliens are never removed from al, only marked DEAD or GONE, and the list
                         // is cleared only in Spawn.
                         e.st = LOOP; e.leader = idx;
-                        // Escorts are taken in list order, so a flagship in column 3 gets the ones
-                        // in columns 2 and 3. With side = -1 their offsets are -10 and -8; the
-                        // same-column escort is pushed to the dive side so the two don't overlap.
-                        e.offX = (e.col - f.col) * 10 + (e.col == f.col ? 8 * side : 0);
+                        // Escorts are taken in list order, left to right, so a flagship in column 3
+                        // gets the ones in columns 2 and 3, with offsets -10 and 8. The same-column
+                        // escort is pushed away from the other, left when taken first and right when
+                        // second, so the two don't overlap.
+                        e.offX = (e.col - f.col) * 10 + (e.col == f.col ? (f.escorts == 0 ? -8 : 8) : 0);
                         e.offY = 10;
                         e.shots = f.shots; e.fireCd = 30 + rnd.Next(30);
                         ++f.escorts;

@@ -102,6 +102,41 @@ public class GameTests
     }
 
     [Fact]
+    public void ApexRacerQualifiedCarKeepsItsGridPlaceThroughGo()
+    {
+        var g = Kit.Begun(new ApexRacer());
+        Kit.Play(g, 181);
+        // Up into HI at once, then along the right of the road, clear of the cars' lanes.
+        while (g.InPlay)
+        {
+            float x = g.PlayerPos.x;
+            Kit.Play(g, 1, Btn.Gear, x < 0.91f ? Btn.Up : Btn.Brake, x > 0.9f ? Btn.Left : x < 0.84f ? Btn.Right : Btn.Gear);
+        }
+        int score = g.Score;
+        // The result, the countdown and a second standing after GO: no car is passed, so nothing scores.
+        Kit.Play(g, 240 + 300 + 60);
+        Assert.True(g.InPlay);
+        Assert.Equal(score, g.Score);
+    }
+
+    [Fact]
+    public void ApexRacerDropsAMouseGearClickMadeBeforeTheCarCanBeDriven()
+    {
+        Kit.Fresh();
+        GameSettings.Step("apex", "mouse", 1);
+        var g = new ApexRacer();
+        g.Begin(new GameOptions());
+        // The wheel turned during PREPARE TO QUALIFY: the first driving tick stays in LO.
+        Pad.I.MouseGearPressed = true;
+        Kit.Play(g, 182);
+        Assert.Equal(0.45f, g.LoopPitch);
+        // Turned while driving, it shifts to HI.
+        Pad.I.MouseGearPressed = true;
+        Kit.Play(g, 1);
+        Assert.Equal(0.55f, g.LoopPitch);
+    }
+
+    [Fact]
     public void EachExtraLifeThresholdGivesOneLifeOnce()
     {
         var g = Kit.Begun(new BurrowBuster());
