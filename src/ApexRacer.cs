@@ -441,8 +441,9 @@ namespace Arcade3000
             // Objects at the kerb
             if (Mathf.Abs(playerX) > 0.9f)
             {
-                // A hit above 1200 units (about 19.5 km/h) crashes, and a slower one just stops
-                // the car. Both return early, so the car does not advance that tick.
+                // A hit above 1200 units (about 19.5 km/h) crashes. A slower one stops the car on
+                // the road side of the prop, 0.01 clear of its hit box, so it can drive on. Both
+                // return early, so the car does not advance that tick.
                 foreach (Prop pr in pseg.props)
                 {
                     // Each hit box is half the sum of the car width (0.3) and the prop width. A
@@ -450,7 +451,7 @@ namespace Arcade3000
                     // |off| ≥ 1.25, which is why the test runs only near the kerb.
                     float w = pr.kind == 0 ? 0.7f : pr.kind == 1 ? 0.3f : pr.kind == 2 ? 0.25f : 0.1f;
                     if (Mathf.Abs(playerX - pr.off) < (0.3f + w) / 2)
-                    { if (speed > 12000 * 0.1f) Crash(); else speed = 0; return; }
+                    { if (speed > 12000 * 0.1f) Crash(); else { speed = 0; playerX = pr.off - Mathf.Sign(pr.off) * ((0.3f + w) / 2 + 0.01f); } return; }
                 }
             }
 

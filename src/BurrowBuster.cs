@@ -609,7 +609,7 @@ namespace Arcade3000
 
             DrawTopHud(c, 8, 112, 216);
             // The life in play is not drawn as a spare, and at most 6 spares are shown.
-            int left = Lives - (state == S_PLAY || state == S_DEATH ? 1 : 0);
+            int left = Lives - (state == S_PLAY || state == S_DEATH || state == S_CLEAR ? 1 : 0);
             if (state == S_READY) left = Mathf.Min(Lives - 1, 6);
             for (int i = 0; i < Mathf.Min(left, 6); i++) DrawPlayer(c, 4 + i * 18, 288 - 16, 3, 0, true);
             c.TextR(220, 288 - 10, "ROUND " + Level, Pal.White);

@@ -48,16 +48,17 @@ namespace Arcade3000
         /// Starts high so the mouse does not count as recently moved before it first moves.
         /// </summary>
         float mouseIdle = 99f;
-        Vector3 lastMouse;
+        Vector3? lastMouse;
         bool lastMid;
         void PollMouse()
         {
             try
             {
                 var m = Input.mousePosition;
-                // A move of more than 2 pixels (squared distance over 4) resets the idle timer.
-                // MouseMovedRecently stays true for 3 s after that.
-                if ((m - lastMouse).sqrMagnitude > 4) mouseIdle = 0; else mouseIdle += Time.unscaledDeltaTime;
+                // A move of more than 2 pixels (squared distance over 4) since the last poll resets
+                // the idle timer; the first poll has no last position. MouseMovedRecently stays
+                // true for 3 s after that.
+                if (lastMouse != null && (m - lastMouse.Value).sqrMagnitude > 4) mouseIdle = 0; else mouseIdle += Time.unscaledDeltaTime;
                 lastMouse = m;
                 MouseMovedRecently = mouseIdle < 3f;
                 // Maps the left edge to -1 and the right edge to +1. For example, x=480 on a

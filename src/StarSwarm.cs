@@ -280,7 +280,7 @@ namespace Arcade3000
                 {
                     if (f.type != 0 || f.st != FORM) continue;
                     StartLoop(f, side);
-                    f.killedEscorts = 0; f.escorts = 0;
+                    f.escorts = 0;
                     int idx = al.IndexOf(f);
                     foreach (Alien e in al)
                     {
@@ -327,7 +327,7 @@ namespace Arcade3000
 
         void StartLoop(Alien a, int side)
         {
-            a.st = LOOP; a.side = side; a.leader = -1;
+            a.st = LOOP; a.side = side; a.leader = -1; a.killedEscorts = 0;
             // The centre is placed so the loop starts at the alien's current position: angle π
             // with the centre 12 px right for side 1, angle 0 with it 12 px left for side -1.
             a.cx = a.x + side * 12; a.cy = a.y;

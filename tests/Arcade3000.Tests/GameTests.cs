@@ -137,6 +137,25 @@ public class GameTests
     }
 
     [Fact]
+    public void ApexRacerCarStoppedSlowlyByATreeDrivesOn()
+    {
+        var g = Kit.Begun(new ApexRacer());
+        Kit.Play(g, 181);
+        // Under 12 km/h out to the right, into the tree at 2.78 in segment 117. Start, which the
+        // game doesn't read, stands for no button.
+        float last = -1;
+        while (g.PlayerPos.y != last)
+        {
+            last = g.PlayerPos.y;
+            Kit.Play(g, 1, g.SpeedKmh < 12 ? Btn.Up : Btn.Start, g.PlayerPos.x < 2.55f ? Btn.Right : Btn.Start);
+        }
+        Assert.InRange(last, 117 * 200 - 840, 118 * 200 - 840);
+        // Stopped, not crashed, and clear of the tree: gas takes it on past it.
+        Kit.Play(g, 60, Btn.Up);
+        Assert.True(g.PlayerPos.y > 118 * 200 - 840);
+    }
+
+    [Fact]
     public void EachExtraLifeThresholdGivesOneLifeOnce()
     {
         var g = Kit.Begun(new BurrowBuster());
