@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace Arcade3000
@@ -19,7 +20,7 @@ namespace Arcade3000
         private const float TOPKMH = 195f;
         private const float COAST = -0.14667f, BRAKE = -0.33333f;
 
-        private readonly System.Collections.Generic.List<Seg> segs = new System.Collections.Generic.List<Seg>();
+        private readonly List<Seg> segs = new List<Seg>();
         private float trackLen;
         private float progress, playerX, speed;
         private float lapStartProg;
@@ -41,8 +42,8 @@ namespace Arcade3000
         private int racePos;
         private float skyOff;
 
-        private readonly System.Collections.Generic.List<Car> cars = new System.Collections.Generic.List<Car>();
-        private readonly System.Collections.Generic.List<Car>[] buckets = new System.Collections.Generic.List<Car>[200];
+        private readonly List<Car> cars = new List<Car>();
+        private readonly List<Car>[] buckets = new List<Car>[DRAW];
         /// <summary>
         /// The fixed seed gives each new instance the same sequence of lane picks and skid puffs.
         /// </summary>
@@ -65,8 +66,7 @@ namespace Arcade3000
 
         public ApexRacer()
         {
-            // buckets is sized 200 to match DRAW; both must change together.
-            for (int i = 0; i < DRAW; i++) buckets[i] = new System.Collections.Generic.List<Car>();
+            for (int i = 0; i < DRAW; i++) buckets[i] = new List<Car>();
             BuildTrack();
             // Each table covers one full period with whole-number harmonics, so the hills wrap
             // seamlessly at 1024.
@@ -82,9 +82,9 @@ namespace Arcade3000
         public override int W => 320;
         public override int H => 240;
         public override bool AllowTwoPlayers => false;
-        public override bool InPlay => state == 1 || state == 4;
+        public override bool InPlay => state == S_QUAL || state == S_RACE;
         public override Vector2 PlayerPos => new Vector2(playerX, progress);
-        public override string LoopSound => state == 7 ? null : "engine";
+        public override string LoopSound => state == S_OVER ? null : "engine";
         /// <summary>
         /// The low-gear pitch scales by 115, its practical top, so both gears reach a similar high
         /// pitch.
@@ -209,10 +209,10 @@ namespace Arcade3000
             // 98 to 138 km/h). top equals the start speed, and these cars are not scaled by
             // EnemySpeedScale.
             for (int i = 0; i < 6; i++)
-                cars.Add(new Car { prog = 3000 + i * trackLen / 6.5f, off = ((i % 3) - 1) * 0.55f, target = ((i % 3) - 1) * 0.55f,
+                cars.Add(new Car { prog = 3000 + i * trackLen / 6.5f, off = ((i % LANES) - 1) * 0.55f, target = ((i % LANES) - 1) * 0.55f,
                     speed = 6000f + i * 500, top = 6000f + i * 500, col = CarCols[(i + 1) % CarCols.Length] });
             foreach (Car c in cars) c.ahead = true; // ahead of the player at the start
-            state = 0; timer = 180;
+            state = S_PREPQ; timer = 180;
             Show("PREPARE TO QUALIFY", "", 180);
             Sfx.Play("start", 1f);
         }
@@ -231,8 +231,8 @@ namespace Arcade3000
                 if (pos == gridPos) { progress = back - PLAYERZ; playerX = side; continue; }
                 // Computer cars fill the free slots front to back, so the fastest (11300, about
                 // 184 km/h before scaling) starts highest. Each later car is 180 units/s slower.
-                float speed = (11300f - slot * 180f);
-                cars.Add(new Car { prog = back, off = side, target = side, speed = 0f, top = speed * Opt.EnemySpeedScale,
+                float topSpeed = 11300f - slot * 180f;
+                cars.Add(new Car { prog = back, off = side, target = side, speed = 0f, top = topSpeed * Opt.EnemySpeedScale,
                     col = CarCols[slot % CarCols.Length] });
                 slot++;
             }
@@ -241,7 +241,7 @@ namespace Arcade3000
             lapStartProg = 0;
             timeLeft = RaceStartTime;
             racePos = gridPos;
-            state = 3; timer = 300;
+            state = S_PREPR; timer = 300;
             Show("PREPARE TO RACE", "", 120);
         }
 
@@ -257,35 +257,35 @@ namespace Arcade3000
 
             switch (state)
             {
-                case 0:
-                    if (--timer <= 0) { state = 1; Sfx.Play("go", 1f); }
+                case S_PREPQ:
+                    if (--timer <= 0) { state = S_QUAL; Sfx.Play("go", 1f); }
                     UpdateCars(dt);
                     break;
-                case 2:                              // showing result
+                case S_QRESULT:                      // showing result
                     Coast(dt);
                     if (--timer <= 0)
                     {
-                        if (gridPos > 0) SetupRace(); else { state = 7; GameOver = true; }
+                        if (gridPos > 0) SetupRace(); else { state = S_OVER; GameOver = true; }
                     }
                     break;
-                case 3:                              // race countdown
+                case S_PREPR:                        // race countdown
                     timer--;
                     // 300 ticks is 5 s, with beeps at 3, 2 and 1 s left. These match the lights,
                     // which change at 120 and 60.
                     if (timer == 180 || timer == 120 || timer == 60) Sfx.Play("beep", 1f);
-                    if (timer <= 0) { state = 4; Sfx.Play("go", 1f); }
+                    if (timer <= 0) { state = S_RACE; Sfx.Play("go", 1f); }
                     break;
-                case 5:
+                case S_GOAL:
                     Coast(dt);
-                    if (--timer <= 0) { state = 7; GameOver = true; }
+                    if (--timer <= 0) { state = S_OVER; GameOver = true; }
                     break;
-                case 6:
+                case S_OUT:
                     Coast(dt);
                     UpdateCars(dt);
                     // The wait of 120 ticks starts only once the car has coasted to a stop.
-                    if (speed <= 0 && --timer <= 0) { state = 7; GameOver = true; }
+                    if (speed <= 0 && --timer <= 0) { state = S_OVER; GameOver = true; }
                     break;
-                case 7:
+                case S_OVER:
                     speed = 0;
                     break;
                 default:
@@ -295,7 +295,7 @@ namespace Arcade3000
                     timeLeft -= dt;
                     // The break skips the lap check, so a lap crossed on the tick the clock runs
                     // out is not counted.
-                    if (timeLeft <= 0) { timeLeft = 0; state = 6; timer = 120; Show("TIME UP", "", 300); break; }
+                    if (timeLeft <= 0) { timeLeft = 0; state = S_OUT; timer = 120; Show("TIME UP", "", 300); break; }
                     // lapStartProg starts at 0 while race grid positions are negative, so the
                     // first race lap also covers the distance from the grid slot to the line. Only
                     // one lap is counted per tick; top speed moves 200 units per tick, far less
@@ -318,7 +318,7 @@ namespace Arcade3000
             lapTime = 0;
             // The qualifying lap counts toward bestLap too.
             if (bestLap < 0 || t < bestLap) bestLap = t;
-            if (state == 1)
+            if (state == S_QUAL)
             {
                 qualTime = t;
                 gridPos = 0;
@@ -329,12 +329,12 @@ namespace Arcade3000
                     if (t <= QualLimits[i]) { gridPos = i + 1; break; }
                 if (gridPos == 0)
                 {
-                    state = 2; timer = 240; Show("NOT QUALIFIED", "LAP " + t.ToString("0.00") + " S", 240);
+                    state = S_QRESULT; timer = 240; Show("NOT QUALIFIED", "LAP " + t.ToString("0.00") + " S", 240);
                     return;
                 }
                 int b = QualBonus[gridPos - 1];
                 AddScore(b);
-                state = 2; timer = 240; Show("QUALIFIED  " + Ordinal(gridPos), "BONUS " + b.ToString(), 240);
+                state = S_QRESULT; timer = 240; Show("QUALIFIED  " + Ordinal(gridPos), "BONUS " + b.ToString(), 240);
                 Sfx.Play("goal", 1f);
                 return;
             }
@@ -344,7 +344,7 @@ namespace Arcade3000
                 // Whole seconds only: 12.7 s left scores 12 × 200 = 2400.
                 int b = Mathf.FloorToInt(timeLeft) * 200;
                 AddScore(b);
-                state = 5; timer = 360; Show("GOAL", "TIME BONUS " + b.ToString(), 360);
+                state = S_GOAL; timer = 360; Show("GOAL", "TIME BONUS " + b.ToString(), 360);
                 Sfx.Play("goal", 1f);
                 return;
             }
@@ -397,7 +397,7 @@ namespace Arcade3000
             // The bend pushes the car outward by 0.6 × curve × spL² half-widths per second. Flat
             // out on a curve of 5 that is 3/s, more than full steering's 2/s, so the player has to
             // slow for the tightest bends.
-            playerX -= dxSpeed * spL * pseg.curve * 0.3f;
+            playerX -= dxSpeed * spL * pseg.curve * CENTRIF;
 
             // Grows with the square of speed. On a 2.5 curve, skidding starts above spL ≈ 0.94
             // (about 183 km/h); on a 5 curve, above about 0.66.
@@ -406,7 +406,7 @@ namespace Arcade3000
             {
                 skidding = true;
                 playerX -= Mathf.Sign(pseg.curve) * dt * 0.25f * (cfug - 2.2f);
-                speed -= 12000 * 0.12f * dt;
+                speed -= MAXSPEED * 0.12f * dt;
                 if (--skidCd <= 0) { Sfx.Play("skid", 1f); skidCd = 20; }
             }
 
@@ -450,8 +450,8 @@ namespace Arcade3000
                     // hoarding at 1.75 is hit for playerX in (1.25, 2.25). Every prop sits at
                     // |off| ≥ 1.25, which is why the test runs only near the kerb.
                     float w = pr.kind == 0 ? 0.7f : pr.kind == 1 ? 0.3f : pr.kind == 2 ? 0.25f : 0.1f;
-                    if (Mathf.Abs(playerX - pr.off) < (0.3f + w) / 2)
-                    { if (speed > 12000 * 0.1f) Crash(); else { speed = 0; playerX = pr.off - Mathf.Sign(pr.off) * ((0.3f + w) / 2 + 0.01f); } return; }
+                    if (Mathf.Abs(playerX - pr.off) < (CARW + w) / 2)
+                    { if (speed > MAXSPEED * 0.1f) Crash(); else { speed = 0; playerX = pr.off - Mathf.Sign(pr.off) * ((CARW + w) / 2 + 0.01f); } return; }
                 }
             }
 
@@ -466,7 +466,7 @@ namespace Arcade3000
                 // speed.
                 if (dz <= 0 || dz >= ROADW * 0.09f) continue;
                 if (speed <= c.speed || Mathf.Abs(playerX - c.off) >= 0.27f) continue;
-                if (speed - c.speed > 12000 * 0.12f) { Crash(); return; }
+                if (speed - c.speed > MAXSPEED * 0.12f) { Crash(); return; }
                 speed = c.speed * 0.9f;
             }
 
@@ -507,14 +507,14 @@ namespace Arcade3000
             {
                 // Cars gain 2000 units/s² up to top, except during the race countdown and game
                 // over. A grid car needs about 5.6 s to reach 11300.
-                if ((state == 4 || state == 1 || state == 6 || state == 5 || state == 0 || state == 2) && c.speed < c.top)
+                if ((state == S_RACE || state == S_QUAL || state == S_OUT || state == S_GOAL || state == S_PREPQ || state == S_QRESULT) && c.speed < c.top)
                     c.speed = Mathf.Min(c.top, c.speed + ROADW * dt);
                 // Slowing on sharp bends affects only how far the car moves. c.speed stays the
                 // same, so the collision check in Drive sees the unslowed speed.
                 float slow = Mathf.Abs(SegAt(c.prog).curve) > 3.5f ? 0.85f : 1f;
                 c.prog += c.speed * slow * dt;
                 // 0.004 per tick is about one random lane pick every 4 s.
-                if (rnd.NextDouble() < 0.004) c.target = (rnd.Next(3) - 1) * 0.55f;
+                if (rnd.NextDouble() < 0.004) c.target = (rnd.Next(LANES) - 1) * 0.55f;
                 // cars close behind move out of the player's lane
                 float dz = c.prog - myZ;
                 // Cars up to 400 units behind the player's z and in the player's lane move to the
@@ -636,7 +636,7 @@ namespace Arcade3000
             if (cz < 0.0001f) cz = 0.0001f;
             scale = DEPTH / cz;
             sx = W / 2f + scale * -camX * W / 2f;
-            sy = 104 + scale * CAMH * H / 2f;
+            sy = HZ + scale * CAMH * H / 2f;
             sw = scale * ROADW * W / 2f;
         }
 
@@ -666,9 +666,9 @@ namespace Arcade3000
             else if (band == 0)
             {
                 float l1 = s.w1 / 32f, l2 = s.w2 / 32f;
-                for (int k = 1; k < 3; k++)
+                for (int k = 1; k < LANES; k++)
                 {
-                    float lx1 = s.x1 - s.w1 + 2 * s.w1 * k / 3f, lx2 = s.x2 - s.w2 + 2 * s.w2 * k / 3f;
+                    float lx1 = s.x1 - s.w1 + 2 * s.w1 * k / LANES, lx2 = s.x2 - s.w2 + 2 * s.w2 * k / LANES;
                     cv.Trap(s.y1, lx1 - l1, lx1 + l1, s.y2, lx2 - l2, lx2 + l2, F(Pal.C(0xE8E8E8)), clip);
                 }
             }
@@ -785,7 +785,7 @@ namespace Arcade3000
             int tl = Mathf.CeilToInt(timeLeft);
             // During the qualifying countdown the clock shows the full allowance, since timeLeft
             // is already set.
-            if (state == 0) tl = Mathf.CeilToInt(QualifyTime);
+            if (state == S_PREPQ) tl = Mathf.CeilToInt(QualifyTime);
             cv.TextShadow(160, 13, tl.ToString(), tl <= 10 && Ticks / 15 % 2 == 0 ? Pal.Red : Pal.Yellow, 3);
             cv.TextR(314, 4, "SCORE", Pal.Yellow, 1);
             cv.TextR(314, 13, Score.ToString(), Pal.White, 1);
@@ -802,18 +802,18 @@ namespace Arcade3000
             cv.Frame(4, H - 22, 22, 14, Pal.Grey);
             cv.TextC(15, H - 18, gear == 0 ? "LO" : "HI", gear == 0 ? Pal.Cyan : Pal.Red, 1);
 
-            if (state == 4 || state == 3 || state == 5 || (state == 6 && lap > 0))
+            if (state == S_RACE || state == S_PREPR || state == S_GOAL || (state == S_OUT && lap > 0))
             {
                 cv.Text(6, 37, "POS " + racePos.ToString(), Pal.White, 1);
                 // lap becomes 4 at the finish, so the display is capped at 4/4.
                 cv.Text(6, 46, "LAP " + Mathf.Min(lap + 1, 4).ToString() + "/4", Pal.White, 1);
             }
-            if (state == 1)
+            if (state == S_QUAL)
             {
                 cv.Text(6, 37, "QUALIFYING", Ticks / 20 % 2 == 0 ? Pal.Cyan : Pal.White, 1);
             }
 
-            if (state == 3 && timer <= 200)
+            if (state == S_PREPR && timer <= 200)
             {
                 // the starting lights
                 int lit = timer > 120 ? 1 : timer > 60 ? 2 : 3;
@@ -835,7 +835,7 @@ namespace Arcade3000
                 cv.TextC(160, 97, msg, Pal.Yellow, 2);
                 if (!string.IsNullOrEmpty(msg2)) cv.TextC(160, 114, msg2, Pal.White, 1);
             }
-            if (state == 7)
+            if (state == S_OVER)
             {
                 cv.Fill(100, 92, 120, 24, Pal.C(0x101030));
                 cv.TextC(160, 97, "GAME OVER", Pal.Red, 2);
@@ -852,7 +852,7 @@ namespace Arcade3000
             public int i; public float curve; public int band; public bool line;
             public float x1, y1, w1, s1, x2, y2, w2, s2, cz1;
             public int clip; public bool vis;
-            public System.Collections.Generic.List<Prop> props = new System.Collections.Generic.List<Prop>();
+            public List<Prop> props = new List<Prop>();
         }
         private struct Prop { public int kind; public float off; public Color32 col; }
         /// <summary>
