@@ -167,7 +167,6 @@ namespace Arcade3000
 
         // Chase/scatter timing.
         int modeIdx;
-        float modeTime;
         bool chase;
         // Frightened.
         int frightTicks;
@@ -243,7 +242,7 @@ namespace Arcade3000
         {
             LoadMaze();
             ResetActors();
-            modeIdx = 0; modeTime = 0; modeTick = 0; chase = false;
+            modeIdx = 0; modeTick = 0; chase = false;
             frightTicks = 0;
             bonusOn = false;
             useGlobal = false;
@@ -302,7 +301,7 @@ namespace Arcade3000
         void ResetActors()
         {
             // Player.
-            pl.x = 112f; pl.y = (mazeIndex == 0 ? OY : 23) * 8 + 4;
+            pl.x = 112f; pl.y = (mazeIndex == 0 ? 24 : 23) * 8 + 4;
             pl.dir = Dir.Left; pl.face = Dir.Left;
             want = -1;
 
@@ -318,8 +317,8 @@ namespace Arcade3000
             }
             // Corner targets lie outside the grid, so they are never reached.
             en[0].sx = 25; en[0].sy = -3;                       // red: up-right corner
-            en[1].sx = 2;  en[1].sy = -3;                       // pink: up-left corner
-            en[2].sx = 27; en[2].sy = ROWS;                     // light blue: bottom-right
+            en[1].sx = 2;  en[1].sy = -3;                       // violet: up-left corner
+            en[2].sx = 27; en[2].sy = ROWS;                     // aqua: bottom-right
             en[3].sx = 0;  en[3].sy = ROWS;                     // orange: bottom-left
             frightTicks = 0;
             stall = 0;
@@ -517,7 +516,7 @@ namespace Arcade3000
             {
                 // Reversing is allowed at any time.
                 if (want >= 0 && pl.dir >= 0 && want == Opp(pl.dir)) pl.dir = want;
-                pl.Advance(1.2626f * PlayerFrac(), 8, 4, PlayerPoint);
+                pl.Advance(BASE * PlayerFrac(), 8, 4, PlayerPoint);
                 Wrap(pl);
                 if (pl.dir >= 0) pl.face = pl.dir;
             }
@@ -543,10 +542,10 @@ namespace Arcade3000
                 if (dotsEatenLevel == 70 || dotsEatenLevel == 170) SpawnBonus();
             }
 
-            // Release ghosts.
+            // Release enemies.
             Release();
 
-            // Ghosts.
+            // Enemies.
             foreach (var e in en) EnemyTick(e);
 
             // Bonus.
@@ -616,10 +615,10 @@ namespace Arcade3000
             // The reversal happens even when the level gives no frightened time. The return below
             // then leaves chain and the fright flags untouched.
             ReverseAll();
-            float dur = FrightTicks60() / 60f;
+            int ticks = FrightTicks60();
             Sfx.Play("power");
-            if (dur <= 0) return;
-            frightTicks = (int)(dur * 60f);
+            if (ticks <= 0) return;
+            frightTicks = ticks;
             chain = 0;
             foreach (var e in en)
                 if (e.st != EYES && e.st != ENTERING) e.fright = true;
@@ -630,7 +629,7 @@ namespace Arcade3000
             // noDotTimer counts every play tick and is reset only by eating a dot. When it reaches
             // ReleaseTicks (240 or 180 ticks), the first penned enemy leaves whatever its count.
             noDotTimer++;
-            // Dot count for ghosts 2..4 after a death (fixed, independent of level).
+            // Dot count for enemies 1 to 3 after a death (fixed, independent of level).
             int[] globalLimit = { 0, 0, 7, 17 };
             // Enemies 1 to 3 are tried in order, and only the first one still in the pen can
             // leave, so at most one leaves per tick.
@@ -688,7 +687,7 @@ namespace Arcade3000
                     break;
                 }
                 default:
-                    e.Advance(1.2626f * EnemyFrac(e), 8, 4, EnemyPoint);
+                    e.Advance(BASE * EnemyFrac(e), 8, 4, EnemyPoint);
                     Wrap(e);
                     if (e.dir >= 0) e.face = e.dir;
                     break;
@@ -738,12 +737,12 @@ namespace Arcade3000
             if (!(chase || (e.id == 0 && LeadChases))) { tx = e.sx; ty = e.sy; return; }
             switch (e.id)
             {
-                case 0: tx = pc; ty = pr; break; // Blinky
+                case 0: tx = pc; ty = pr; break; // red
                 // Targets ahead of the player use its facing, or Left when it has none. Example:
                 // the player at (10,20), facing a direction with DX 1 and DY 0, puts the target at
                 // (14,20).
-                case 1: tx = pc + 4 * DX(pf); ty = pr + 4 * DY(pf); break; // Pinky
-                case 2: // Inky
+                case 1: tx = pc + 4 * DX(pf); ty = pr + 4 * DY(pf); break; // violet
+                case 2: // aqua
                 {
                     int ax = pc + 2 * DX(pf), ay = pr + 2 * DY(pf);
                     int bc = Col(en[0].x), br = Row(en[0].y);
@@ -753,7 +752,7 @@ namespace Arcade3000
                     tx = ax + (ax - bc); ty = ay + (ay - br);
                     break;
                 }
-                default: // Sue
+                default: // orange
                 {
                     int dx = Col(e.x) - pc, dy = Row(e.y) - pr;
                     // 64 is 8 squared. Farther than 8 cells away the enemy chases the player;
@@ -798,8 +797,7 @@ namespace Arcade3000
             else
             {
                 if (bonusTimer <= 0) bonusExiting = true;
-                // 0.6313 is half of BASE.
-                bonus.Advance(0.6313f, 8, 4, BonusPoint);
+                bonus.Advance(BASE / 2, 8, 4, BonusPoint);
                 if (bonusExiting)
                 {
                     // An exiting bonus is no longer wrapped, so it is removed once it passes x -4
@@ -871,7 +869,7 @@ namespace Arcade3000
             // Bonus.
             if (bonusOn) DrawGem(cv, (int)bonus.x, (int)bonus.y + OY, Level);
 
-            // Ghosts.
+            // Enemies.
             if (state != S_DEATH2 && state != S_CLEAR && state != S_OVER)
                 for (int i = 0; i < 4; i++)
                     if (state != S_EATFREEZE || i != eatenEnemy) DrawEnemy(cv, en[i]);
