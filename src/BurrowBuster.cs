@@ -39,7 +39,7 @@ namespace Arcade3000
         // mons
         sealed class Mon : Mover
         {
-            public int type; // 0 pooka 1 fygar
+            public int type; // 0 Puffer 1 Breather
             public int sx, sy;
             public int inflate;
             public int deflateT;
@@ -113,7 +113,7 @@ namespace Arcade3000
             int pn = Mathf.Min(8, 3 + Level);
             // Breather quota: 1 in round 1, 2 in rounds 2-3, 3 from round 4. Odd-index monsters
             // use it up first.
-            int fq = Level == 1 ? 1 : Level < 4 ? 2 : 3;
+            int breathers = Level == 1 ? 1 : Level < 4 ? 2 : 3;
             for (int i = 0; i < pn; i++)
             {
                 int c = Pockets[i, 0], r = Pockets[i, 1], o = Pockets[i, 2];
@@ -121,8 +121,8 @@ namespace Arcade3000
                 // one three cells tall.
                 if (o == 0) DigRect((c - 1) * CELL, r * CELL, 3 * CELL, CELL);
                 else DigRect(c * CELL, (r - 1) * CELL, CELL, 3 * CELL);
-                var m = new Mon { type = (i % 2 == 1 && fq > 0) ? 1 : 0, sx = c * CELL, sy = r * CELL };
-                if (m.type == 1) fq--;
+                var m = new Mon { type = (i % 2 == 1 && breathers > 0) ? 1 : 0, sx = c * CELL, sy = r * CELL };
+                if (m.type == 1) breathers--;
                 mons.Add(m);
             }
             foreach (var m in mons) ResetMon(m);
@@ -169,9 +169,9 @@ namespace Arcade3000
         }
         bool AreaDug(float x, float y, float w, float h)
         {
-            int px0 = Mathf.FloorToInt(y), py0 = Mathf.FloorToInt(x);
-            for (int r = px0 / 4; r <= (px0 + (int)h - 1) / 4; r++)
-                for (int c = py0 / 4; c <= (py0 + (int)w - 1) / 4; c++)
+            int y0 = Mathf.FloorToInt(y), x0 = Mathf.FloorToInt(x);
+            for (int r = y0 / 4; r <= (y0 + (int)h - 1) / 4; r++)
+                for (int c = x0 / 4; c <= (x0 + (int)w - 1) / 4; c++)
                 {
                     // Any block outside the grid makes the whole area count as undug.
                     if (c < 0 || r < 0 || c >= MW || r >= MH) return false;
@@ -382,7 +382,7 @@ namespace Arcade3000
                 // gives row 6 and 300 points, using the same bands as the earth layers.
                 int r = (int)((m.y + 8) / CELL);
                 int pts = r <= 4 ? 200 : r <= 8 ? 300 : r <= 12 ? 400 : 500;
-                if (m.type == 1 && (hDir == 1 || hDir == 3)) pts *= 2; // fygar, horizontal pump only
+                if (m.type == 1 && (hDir == 1 || hDir == 3)) pts *= 2; // Breather, horizontal pump only
                 AddScore(pts);
                 AddPop(m.x, m.y, pts.ToString());
                 m.dead = true;
@@ -464,7 +464,7 @@ namespace Arcade3000
             int c = Mathf.RoundToInt(m.x / CELL), r = Mathf.RoundToInt(m.y / CELL);
             // The ghost countdown, which runs only while walking, is acted on here.
             if (m.ghostTimer <= 0) { m.ghost = true; m.ghostT = 0; m.halt = true; return; }
-            // fygar fire
+            // Breather fire
             if (m.type == 1 && (m.face == 1 || m.face == 3) && Mathf.Abs(py - m.y) < 4)
             {
                 float f = (px - m.x) * (m.face == 3 ? 1 : -1);
