@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Arcade3000
 {
-    /// Star Swarms. Aliens leave a swaying formation, loop and dive at the player;
+    /// Star Swarm. Aliens leave a swaying formation, loop and dive at the player;
     /// flagships dive together with up to two escorts.
     public sealed class StarSwarm : ArcadeGame
     {
@@ -188,12 +188,12 @@ namespace Arcade3000
                         else
                         {
                             respawnWait--;
-                            bool threat = true;
+                            bool safe = true;
                             foreach (var a in al)
-                                if (a.st == LOOP || a.st == DIVE) threat = false;
+                                if (a.st == LOOP || a.st == DIVE) safe = false;
                             // The ship returns after 240 ticks, or after at least 60 ticks once no
                             // alien is in LOOP or DIVE.
-                            if (respawnWait <= 0 || (threat && respawnWait < 180)) { alive = true; px = 112; }
+                            if (respawnWait <= 0 || (safe && respawnWait < 180)) { alive = true; px = 112; }
                         }
                     }
 
@@ -509,7 +509,7 @@ namespace Arcade3000
                 if (eb[i].on) c.Fill((int)eb[i].x, (int)eb[i].y, 1, 4, Pal.White);
 
             if (alive && state != S_OVER)
-                DrawShip(c, px, SHIP_Y, System.Array.IndexOf(mOn, false) >= 0 && System.Array.IndexOf(mOn, false) < maxMissiles);
+                DrawShip(c, px, SHIP_Y, Array.IndexOf(mOn, false) >= 0 && Array.IndexOf(mOn, false) < maxMissiles);
             else if (deathTimer > 0)
                 DrawBurst(c, px, SHIP_Y, (100 - deathTimer) / 3, true);
 
@@ -520,10 +520,10 @@ namespace Arcade3000
 
             DrawTopHud(c, 8, 112, 216);
             // The ship in play is not shown as a reserve icon, but during READY it is.
-            int icons = UnityEngine.Mathf.Min((alive ? Lives - 1 : Lives), 6);
-            if (state == S_READY) icons = UnityEngine.Mathf.Min(Lives - 1, 6);
+            int icons = Mathf.Min((alive ? Lives - 1 : Lives), 6);
+            if (state == S_READY) icons = Mathf.Min(Lives - 1, 6);
             for (int i = 0; i < icons; i++) DrawShipIcon(c, 10 + i * 12, 248);
-            for (int i = 0; i < UnityEngine.Mathf.Min(Level, 12); i++) DrawFlag(c, 214 - i * 8, 245);
+            for (int i = 0; i < Mathf.Min(Level, 12); i++) DrawFlag(c, 214 - i * 8, 245);
 
             if (state == S_READY)
             {
@@ -536,7 +536,7 @@ namespace Arcade3000
 
         void DrawAlien(Canvas c, Alien a, int frame)
         {
-            int x = UnityEngine.Mathf.RoundToInt(a.x), y = UnityEngine.Mathf.RoundToInt(a.y);
+            int x = Mathf.RoundToInt(a.x), y = Mathf.RoundToInt(a.y);
             Color32 body = Body[a.type], wing = Wing[a.type];
             bool up = frame == 0;
             for (int s = 1; s <= 5; s++)
@@ -553,7 +553,7 @@ namespace Arcade3000
 
         void DrawShip(Canvas c, float fx, float fy, bool loaded)
         {
-            int x = UnityEngine.Mathf.RoundToInt(fx), y = UnityEngine.Mathf.RoundToInt(fy);
+            int x = Mathf.RoundToInt(fx), y = Mathf.RoundToInt(fy);
             Color32 hull = Pal.C(0xe8ecff);
             Color32 fin = Pal.C(0xff4a6a);
             Color32 cock = Pal.C(0x45e8ff);
@@ -582,13 +582,13 @@ namespace Arcade3000
 
         void DrawBurst(Canvas c, float fx, float fy, int t, bool big = false)
         {
-            int x = UnityEngine.Mathf.RoundToInt(fx), y = UnityEngine.Mathf.RoundToInt(fy);
+            int x = Mathf.RoundToInt(fx), y = Mathf.RoundToInt(fy);
             float d = t * (big ? 0.9f : 0.45f);
             Color32 col = t < 6 ? Pal.White : t < 14 ? Pal.Yellow : Pal.Red;
             for (int i = 0; i < 12; i++)
             {
-                float a = i * UnityEngine.Mathf.PI / 6f + t * 0.05f;
-                c.Fill(x + (int)(UnityEngine.Mathf.Cos(a) * d), y + (int)(UnityEngine.Mathf.Sin(a) * d), 2, 2, col);
+                float a = i * Mathf.PI / 6f + t * 0.05f;
+                c.Fill(x + (int)(Mathf.Cos(a) * d), y + (int)(Mathf.Sin(a) * d), 2, 2, col);
             }
             if (t < 8) c.Disc(x, y, 3f - t * 0.3f, Pal.White);
         }
