@@ -228,7 +228,6 @@ namespace Arcade3000
         // Pads without XInput are read through Unity's joystick input: axes JoyX/JoyY/JoyHatX/JoyHatY
         // and joystick buttons 0..9. The joystick list is rescanned every 3 seconds.
         float rawSteer, rawThrottle, rawBrake;
-        readonly float[] jsS = new float[11];
         float nextLegacyScan;
         bool legacyPad;
         void PollLegacyJoystick()
