@@ -327,14 +327,13 @@ namespace Arcade3000
             int d = MoveDir(want);
             int nx = px + DX(d), ny = py + DY(d);
             // The player stays within x 0..208 and y 16..240.
-            if (nx < 0 || nx > 224 - CELL || ny < FY || ny > (CH - 1) * CELL) { face = d; return false; }
+            if (nx < 0 || nx > W - CELL || ny < FY || ny > (CH - 1) * CELL) { face = d; return false; }
             foreach (var k in rocks)
                 if (k.st <= 1 && nx < k.c * CELL + CW && nx + CW > k.c * CELL && ny < k.y + CELL - 2 && ny + CW > k.y)
                 { face = d; return false; }
             px = nx; py = ny; dir = d; face = d; moving = true; walk++;
             // Actions counts newly dug 4 px blocks, not pixels moved.
-            int added = DigRect(px, py, CELL, CELL);
-            Actions += added;
+            Actions += DigRect(px, py, CELL, CELL);
             return true;
         }
 
@@ -611,8 +610,8 @@ namespace Arcade3000
             // The life in play is not drawn as a spare, and at most 6 spares are shown.
             int left = Lives - (state == S_PLAY || state == S_DEATH || state == S_CLEAR ? 1 : 0);
             if (state == S_READY) left = Mathf.Min(Lives - 1, 6);
-            for (int i = 0; i < Mathf.Min(left, 6); i++) DrawPlayer(c, 4 + i * 18, 288 - 16, 3, 0, true);
-            c.TextR(220, 288 - 10, "ROUND " + Level, Pal.White);
+            for (int i = 0; i < Mathf.Min(left, 6); i++) DrawPlayer(c, 4 + i * 18, H - 16, 3, 0, true);
+            c.TextR(220, H - 10, "ROUND " + Level, Pal.White);
             if (state == S_READY)
             {
                 c.TextC(112, 100, PlayerNumber == 1 ? "PLAYER ONE" : "PLAYER TWO", Pal.Cyan);
