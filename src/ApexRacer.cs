@@ -450,8 +450,9 @@ namespace Arcade3000
                     // hoarding at 1.75 is hit for playerX in (1.25, 2.25). Every prop sits at
                     // |off| ≥ 1.25, which is why the test runs only near the kerb.
                     float w = pr.kind == 0 ? 0.7f : pr.kind == 1 ? 0.3f : pr.kind == 2 ? 0.25f : 0.1f;
-                    if (Mathf.Abs(playerX - pr.off) < (CARW + w) / 2)
-                    { if (speed > MAXSPEED * 0.1f) Crash(); else { speed = 0; playerX = pr.off - Mathf.Sign(pr.off) * ((CARW + w) / 2 + 0.01f); } return; }
+                    float half = (CARW + w) / 2;
+                    if (Mathf.Abs(playerX - pr.off) < half)
+                    { if (speed > MAXSPEED * 0.1f) Crash(); else { speed = 0; playerX = pr.off - Mathf.Sign(pr.off) * (half + 0.01f); } return; }
                 }
             }
 

@@ -608,8 +608,7 @@ namespace Arcade3000
 
             DrawTopHud(c, 8, 112, 216);
             // The life in play is not drawn as a spare, and at most 6 spares are shown.
-            int left = Lives - (state == S_PLAY || state == S_DEATH || state == S_CLEAR ? 1 : 0);
-            if (state == S_READY) left = Mathf.Min(Lives - 1, 6);
+            int left = Lives - (state == S_OVER ? 0 : 1);
             for (int i = 0; i < Mathf.Min(left, 6); i++) DrawPlayer(c, 4 + i * 18, H - 16, 3, 0, true);
             c.TextR(220, H - 10, "ROUND " + Level, Pal.White);
             if (state == S_READY)
